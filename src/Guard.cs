@@ -128,7 +128,7 @@ class Guard {
     [StructLayout(LayoutKind.Sequential)] private struct Blob { public uint size; public IntPtr data; }
     [StructLayout(LayoutKind.Sequential)] private struct Action { public uint type; public Guid callout; }
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] private struct Display { [MarshalAs(UnmanagedType.LPWStr)] public string name, description; }
-    [StructLayout(LayoutKind.Explicit, Size = 16)] private struct Context { [FieldOffset(0)] public ulong raw; [FieldOffset(0)] public Guid provider; }
+    [StructLayout(LayoutKind.Explicit, Size = 16, Pack = 8)] private struct Context { [FieldOffset(0)] public ulong raw; [FieldOffset(0)] public Guid provider; }
     [StructLayout(LayoutKind.Sequential)] private struct Filter {
         public Guid key; public Display display; public uint flags; public IntPtr provider; public Blob data;
         public Guid layer, sub; public Value weight; public uint count; public IntPtr conditions; public Action action;
@@ -150,7 +150,7 @@ class Guard {
     /// A 16-byte union with the payload at offset 8, which matches the x64 layout that Main
     /// verifies.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit, Size = 16)] private struct Value { [FieldOffset(0)] public uint type; [FieldOffset(8)] public uint u32; [FieldOffset(8)] public IntPtr pointer; }
+    [StructLayout(LayoutKind.Explicit, Size = 16, Pack = 8)] private struct Value { [FieldOffset(0)] public uint type; [FieldOffset(8)] public uint u32; [FieldOffset(8)] public IntPtr pointer; }
     [StructLayout(LayoutKind.Sequential)] private struct Range { public Value low, high; }
     private sealed class Arena : IDisposable {
         private List<IntPtr> pointers = new List<IntPtr>();
