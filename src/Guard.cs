@@ -420,7 +420,7 @@ class Guard {
         Grant(cwd,packageSid,true);Grant(Path.GetDirectoryName(executable),packageSid,false);
         // The variable holds a JSON array of paths. Each one gets Modify, and roots or the profile
         // itself are rejected.
-        string configured=Environment.GetEnvironmentVariable("BRINEREL_ANTIBAN_ROOTS");if(!String.IsNullOrEmpty(configured))foreach(string root in Json.Deserialize<string[]>(configured)){string full=Path.GetFullPath(root);if(full==Path.GetPathRoot(full)||full==Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))throw new InvalidOperationException("UNSAFE_ROOT");Grant(full,packageSid,true);}
+        string configured=Environment.GetEnvironmentVariable("BRINEREL_ANTIBAN_ROOTS");if(!String.IsNullOrEmpty(configured))foreach(string root in Json.Deserialize<string[]>(configured)){string full=Path.GetFullPath(root).TrimEnd('\\');if(String.Equals(full,Path.GetPathRoot(full).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)||String.Equals(full,Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("UNSAFE_ROOT");Grant(full,packageSid,true);}
         List<IntPtr> allocations=new List<IntPtr>();IntPtr list=IntPtr.Zero,job=IntPtr.Zero;
         try {
             List<SidAttributes> capabilities=new List<SidAttributes>();
