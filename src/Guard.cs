@@ -263,7 +263,7 @@ class Guard {
                     LoopbackFence(e,s,keys,ref n,identity,a);
                 } finally { FreeSid(sid); }
                 foreach (string program in s.programs) {
-                    uint ar=FwpmGetAppIdFromFileName0(program,out IntPtr appData); Check(ar);
+                    Check(FwpmGetAppIdFromFileName0(program,out IntPtr appData));
                     try {
                         bool policyEngine = string.Equals(Path.GetFullPath(program), Path.GetFullPath(s.engine), StringComparison.OrdinalIgnoreCase);
                         Condition pid=Pointer(AppId,0,12,appData);
@@ -346,7 +346,7 @@ class Guard {
     private static void StopEngine(State state) {
         if (state == null || state.enginePid <= 0) return;
         // Also verify the recorded image hash to avoid terminating a reused numeric PID.
-        try { Process p=Process.GetProcessById(state.enginePid); DateTime started=p.StartTime; if(started.ToUniversalTime().Ticks==state.engineStarted && Hash(File.ReadAllBytes(p.MainModule.FileName))==state.engineHash) {
+        try { Process p=Process.GetProcessById(state.enginePid); if(p.StartTime.ToUniversalTime().Ticks==state.engineStarted && Hash(File.ReadAllBytes(p.MainModule.FileName))==state.engineHash) {
             p.Kill(); if(!p.WaitForExit(5000)) throw new InvalidOperationException("ENGINE_NOT_STOPPED");
         } } catch(ArgumentException){}
     }
@@ -362,7 +362,7 @@ class Guard {
     }
     private static void Global(Spec s) {
         // Start the zero-configuration endpoint fence first, open only that endpoint for the engine, then verify the TUN.
-        State state=Apply(s,ulong.MaxValue);
+        Apply(s,ulong.MaxValue);
         // Runtime validation must target the same fail-closed outbound as the WFP predicate.
         Dictionary<string,object> config = Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(s.config)); System.Collections.IList outs=(System.Collections.IList)config["outbounds"];
         if(outs.Count!=1)throw new InvalidOperationException("INVALID_OUTBOUND");
@@ -374,7 +374,7 @@ class Guard {
         if(luid==ulong.MaxValue){if(!p.HasExited)p.Kill();throw new InvalidOperationException("TUN_NOT_READY");}
         // The second Apply deletes the first pass's filters and writes ones bound to the real
         // LUID, in a single transaction.
-        state=Apply(s,luid);
+        State state=Apply(s,luid);
         // Apply returns the state with no engine PID, so the PID and start ticks are saved here.
         // The call then blocks until the engine exits.
         state.enginePid=p.Id;state.engineStarted=p.StartTime.ToUniversalTime().Ticks;Save(state);p.WaitForExit();
@@ -481,7 +481,7 @@ class Guard {
                 // replaced.
                 Spec s=Validate(args[1]);Admin();StopContainer(s.owner);StopEngine(Load(s.owner));
                 // Make sure the container profile exists, then exempt it from the loopback restriction.
-                IntPtr guard = PackageSid(s.owner,true);FreeSid(guard);
+                FreeSid(PackageSid(s.owner,true));
                 Process loop=Process.Start(new ProcessStartInfo("CheckNetIsolation.exe","LoopbackExempt -a -n="+PackageName(s.owner)){UseShellExecute=false,CreateNoWindow=true});loop.WaitForExit();
                 if(loop.ExitCode!=0)throw new InvalidOperationException("LOOPBACK_EXEMPTION_FAILED");
                 // Computer mode goes through Global, which blocks until the engine exits.
