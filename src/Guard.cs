@@ -247,7 +247,7 @@ class Guard {
         try {
             Check(FwpmTransactionBegin0(e,0));
             // AlreadyExists is tolerated so that a reapply succeeds.
-            Sublayer sub=new Sublayer{key=Sub,display=new Display{name="BrinerelCode AntiBan"},flags=1,weight=0xffdc};uint srule=FwpmSubLayerAdd0(e,ref sub,IntPtr.Zero);if(srule!=AlreadyExists)Check(srule);
+            Sublayer sub=new Sublayer{key=Sub,display=new Display{name="BrinerelCode AntiBan"},flags=1,weight=0xffdc};uint result=FwpmSubLayerAdd0(e,ref sub,IntPtr.Zero);if(result!=AlreadyExists)Check(result);
             // Old filters are deleted in the same transaction as the new ones are added, so a
             // reapply swaps the rule set atomically. Numbering restarts at 0, so the same keys are
             // reused.
@@ -266,15 +266,15 @@ class Guard {
                     Check(FwpmGetAppIdFromFileName0(program,out IntPtr appData));
                     try {
                         bool policyEngine = string.Equals(Path.GetFullPath(program), Path.GetFullPath(s.engine), StringComparison.OrdinalIgnoreCase);
-                        Condition pid=Pointer(AppId,0,12,appData);
+                        Condition appIdentity=Pointer(AppId,0,12,appData);
                         // The engine may reach only the endpoint, and loopback is not allowed for
                         // it. Every other program may reach only loopback over IPv4, because no
                         // endpoint is passed for it. Each blocked span becomes one filter.
-                        foreach(Span span in BlockedAddresses(policyEngine ? s.endpoint : null, !policyEngine)) Rule(e,s,keys,ref n,Ale4,new List<Condition>{pid,Between(a,Remote,3,span)},a);
+                        foreach(Span span in BlockedAddresses(policyEngine ? s.endpoint : null, !policyEngine)) Rule(e,s,keys,ref n,Ale4,new List<Condition>{appIdentity,Between(a,Remote,3,span)},a);
                         // The engine's IPv6 rule has no address condition, so it matches all of
                         // the engine's IPv6 traffic.
-                        Rule(e,s,keys,ref n,Ale6,policyEngine ? new List<Condition>{pid} : new List<Condition>{pid,V6(a)},a);
-                        if (!policyEngine) LoopbackFence(e,s,keys,ref n,pid,a);
+                        Rule(e,s,keys,ref n,Ale6,policyEngine ? new List<Condition>{appIdentity} : new List<Condition>{appIdentity,V6(a)},a);
+                        if (!policyEngine) LoopbackFence(e,s,keys,ref n,appIdentity,a);
                     } finally { FwpmFreeMemory0(ref appData); }
                 }
                 // Only the designated program may bind each configured loopback port.
@@ -284,7 +284,7 @@ class Guard {
                     // program.
                     string exec = p == 52990 ? s.engine : s.programs[0];
                     Check(FwpmGetAppIdFromFileName0(exec, out IntPtr appData)); try {
-                        foreach(Guid lp in new[]{Bind4,Bind6}) Rule(e,s,keys,ref n,lp,new List<Condition>{Pointer(AppId,9,12,appData),
+                        foreach(Guid layer in new[]{Bind4,Bind6}) Rule(e,s,keys,ref n,layer,new List<Condition>{Pointer(AppId,9,12,appData),
                             new Condition{field=LocalPort,match=0, value=new Value{type=2,u32=(uint)p}}},a);
                     } finally { FwpmFreeMemory0(ref appData); }
                 }
@@ -306,7 +306,7 @@ class Guard {
     }
     private static object Status(string owner) {
         State s=Load(owner); if(s==null)return new { installed=false, confirmed=false };
-        IntPtr e=Open();try{foreach(string kv in s.filters){Guid k=new Guid(kv);IntPtr p;uint r=FwpmFilterGetByKey0(e,ref k,out p);if(r!=0)return new{installed=true,confirmed=false};try{Filter f=(Filter)Marshal.PtrToStructure(p,typeof(Filter));if(f.sub!=Sub||f.action.type!=0x1001||(f.flags&1)!=1)return new{installed=true,confirmed=false};}finally{FwpmFreeMemory0(ref p);}}
+        IntPtr e=Open();try{foreach(string key in s.filters){Guid k=new Guid(key);IntPtr p;uint r=FwpmFilterGetByKey0(e,ref k,out p);if(r!=0)return new{installed=true,confirmed=false};try{Filter f=(Filter)Marshal.PtrToStructure(p,typeof(Filter));if(f.sub!=Sub||f.action.type!=0x1001||(f.flags&1)!=1)return new{installed=true,confirmed=false};}finally{FwpmFreeMemory0(ref p);}}
             int engineAlive = 0;
             // A PID only counts as alive if its start time also matches, which rules out a reused
             // PID.
